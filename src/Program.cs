@@ -72,7 +72,7 @@ namespace ValriDex
                  Application.EnableVisualStyles();
                  Application.SetCompatibleTextRenderingDefault(false);
                  // do not show windows error prompts - handle these ourself
-                 SetErrorMode(ErrorModes.SEM_FAILCRITICALERRORS);
+                 if (Environment.OSVersion.Platform == PlatformID.Win32NT) SetErrorMode(ErrorModes.SEM_FAILCRITICALERRORS);
                  Application.Run(new ValriDex());
               }
               else

@@ -221,6 +221,7 @@ namespace ValriDex
                                 String string_IP = unicastAddress.Address.ToString();
 
                                 Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                                client.EnableBroadcast = true;
 
                                 byte[] ipbytes = unicastAddress.Address.GetAddressBytes();
 
@@ -407,7 +408,7 @@ namespace ValriDex
                     bonjourRegistrar.Stop();
                     bonjourRegistrar = null;
                 }
-                MessageBox.Show(Strings.ErrorRunningServer + ex.Message, Strings.ErrorRunningServer, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(string.Format(Strings.ErrorRunningServer, ex.Message), Strings.ErrorRunningServer, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Environment.Exit(0);
             }
 

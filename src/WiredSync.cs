@@ -739,7 +739,7 @@ namespace ValriDex
                         WaitHandle.WaitAll(this.manualResetEvents.ToArray());
                     }
                     this.manualResetEvents.Clear();
-                    wiredSyncComplete.Syncplaylists.Add(copiedPlaylist);
+                    wiredSyncComplete.Syncartists.Add(copiedPlaylist);
                 }
             }
         }
@@ -830,7 +830,7 @@ namespace ValriDex
                         WaitHandle.WaitAll(this.manualResetEvents.ToArray());
                     }
                     this.manualResetEvents.Clear();
-                    wiredSyncComplete.Syncplaylists.Add(copiedPlaylist);
+                    wiredSyncComplete.Syncgenres.Add(copiedPlaylist);
                 }
             }
         }

@@ -90,7 +90,7 @@ namespace ValriDex
         /// </summary>
         private void ReleaseItunes(iTunesLib.iTunesApp iTunes)
         {
-            Marshal.ReleaseComObject(iTunes);
+            if (Marshal.IsComObject(iTunes)) Marshal.ReleaseComObject(iTunes);
         }
 
         /// <summary>

@@ -460,7 +460,7 @@ namespace ValriDex
                     retval = realiTuneshelper.GetArtwork(trackID, persistentId);
                 }
                 //Still not figure out it try folder.jpg
-                if (retval == null && songLoc != null)
+                if ((retval == null || retval.Length == 0) && songLoc != null)
                 {
                     FileInfo folderImage = new FileInfo(Path.Combine(songLoc.Directory.FullName, FOLDER_FILE_NAME));
                     if (folderImage.Exists)
@@ -470,7 +470,7 @@ namespace ValriDex
                     }
                 }
                 // last attempt is search in folder for album art that starts with AlbumArt and ands with _Large.jpg
-                if (retval == null && songLoc != null && songLoc.Directory.Exists)
+                if ((retval == null || retval.Length == 0) && songLoc != null && songLoc.Directory.Exists)
                 {
                     FileInfo[] files = songLoc.Directory.GetFiles("AlbumArt*_Large.jpg");
                     foreach (var file in files)
