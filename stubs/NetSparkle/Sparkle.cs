@@ -20,9 +20,6 @@ namespace AppLimit.NetSparkle
         private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(Sparkle));
 
         private readonly string appcastUrl;
-        private readonly object sync = new object();
-        private Thread loop;
-        private Version lastAnnounced;
 
         public Sparkle(string appcastUrl)
         {
@@ -34,19 +31,13 @@ namespace AppLimit.NetSparkle
 
         /// <summary>
         /// Starts the background check loop: at once when doInitialCheck is true, then once a day.
-        /// A second call while the loop runs does nothing.
         /// </summary>
         public void StartLoop(bool doInitialCheck)
         {
-            lock (sync)
-            {
-                if (loop != null)
-                    return;
-                loop = new Thread(() => Run(doInitialCheck));
-                loop.IsBackground = true;
-                loop.Name = "Update check";
-                loop.Start();
-            }
+            Thread loop = new Thread(() => Run(doInitialCheck));
+            loop.IsBackground = true;
+            loop.Name = "Update check";
+            loop.Start();
         }
 
         private void Run(bool doInitialCheck)
@@ -105,14 +96,6 @@ namespace AppLimit.NetSparkle
                 Log.Info("Update check: running " + running + ", newest " + newest + ": up to date");
                 return;
             }
-            lock (sync)
-            {
-                // Each new version is announced once per run of the program.
-                if (lastAnnounced != null && lastAnnounced >= newest)
-                    return;
-                lastAnnounced = newest;
-            }
-
             string message = "A new version, " + newest + ", is available (you have " + running + ")."
                 + Environment.NewLine + "Download: " + downloadUrl;
             if (!HideReleaseNotes && !String.IsNullOrEmpty(releaseNotes))

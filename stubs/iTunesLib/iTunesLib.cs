@@ -206,8 +206,6 @@ namespace iTunesLib
         internal readonly SourceImpl Source;
         private readonly List<PlaylistBase> playlists = new List<PlaylistBase>();
         private readonly Dictionary<string, FileTrack> tracksByPath = new Dictionary<string, FileTrack>(PathComparer);
-        private readonly HashSet<long> persistentIds = new HashSet<long>();
-        private readonly Random random = new Random();
         private int nextTrackId = 1;
         private int nextDatabaseId = 1001;
 
@@ -286,16 +284,8 @@ namespace iTunesLib
                     return new OperationStatus(existing);
                 track.TrackId = nextTrackId++;
                 track.DatabaseId = nextDatabaseId++;
-                long persistentId;
-                do
-                {
-                    byte[] bytes = new byte[8];
-                    random.NextBytes(bytes);
-                    persistentId = BitConverter.ToInt64(bytes, 0);
-                }
-                while (persistentId == 0 || persistentIds.Contains(persistentId));
-                persistentIds.Add(persistentId);
-                track.PersistentId = persistentId;
+                // a 64-bit id of its own, made from the database id so that it is unique too
+                track.PersistentId = (0x56444558L << 32) | (uint)track.DatabaseId;
                 tracksByPath.Add(fullPath, track);
                 LibraryPlaylist.Append(track);
                 Log.Info("AddFile: added " + fullPath + " as track " + track.TrackId);
