@@ -216,6 +216,12 @@ namespace ValriDex.Tests
         [Fact]
         public void AnswersHtcPing()
         {
+            // the listener binds on a thread of its own, which may lag behind the server at start
+            var system = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties();
+            for (int i = 0; i < 100 && !system.GetActiveUdpListeners().Any(e => e.Port == 11044); i++)
+            {
+                Thread.Sleep(100);
+            }
             string message = Receive(IPAddress.Parse("127.0.0.2"), () =>
             {
                 using (var ping = new UdpClient())
