@@ -69,7 +69,7 @@ namespace ValriDex
         {
             
             Log.Info("Starting ValriDex version " + Assembly.GetExecutingAssembly().GetName().Version.ToString());
-			 _sparkle = new Sparkle("http://www.update-host.example/netsparkle/versioninfo.xml");
+			 _sparkle = new Sparkle("https://www.update-host.example/netsparkle/versioninfo.xml");
             _sparkle.HideReleaseNotes = true;
 			_sparkle.StartLoop(true);
 
@@ -175,18 +175,17 @@ namespace ValriDex
                         {
                             String string_IP = startIp.ToString();
 
-                            Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                            using (Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                            {
+                                IPEndPoint sendipe = new IPEndPoint(IPAddress.Parse(receiveString.Substring(3)), BROADCAST_RESPONSE_PORT);
 
-                            IPEndPoint sendipe = new IPEndPoint(IPAddress.Parse(receiveString.Substring(3)), BROADCAST_RESPONSE_PORT);
+                                Log.Info("Sending backup HTC ping for address " + string_IP);
 
-                            Log.Info("Sending backup HTC ping for address " + string_IP);
+                                Byte[] sendBytes = Encoding.ASCII.GetBytes(Settings.LibraryName
+                                    + "|" + string_IP + ":" + port + "\0");
 
-                            Byte[] sendBytes = Encoding.ASCII.GetBytes(Settings.LibraryName
-                                + "|" + string_IP + ":" + port + "\0");
-
-                            client.SendTo(sendBytes, sendipe);
-
-                            client.Close();
+                                client.SendTo(sendBytes, sendipe);
+                            }
                         }
                     }
                     catch (Exception ex)
@@ -241,9 +240,10 @@ namespace ValriDex
                                 Byte[] sendBytes = Encoding.ASCII.GetBytes(Settings.LibraryName
                                     + "|" + string_IP + ":" + port + "\0");
 
-                                client.SendTo(sendBytes, ipe);
-
-                                client.Close();
+                                using (client)
+                                {
+                                    client.SendTo(sendBytes, ipe);
+                                }
                             }
                         }
                     }
@@ -543,8 +543,10 @@ namespace ValriDex
 
         private bool IsUserAutoStartSet()
         {
-            RegistryKey rk = Registry.CurrentUser.OpenSubKey(AUTOSTART_REGISTRY_KEY_PATH);
-            return !String.IsNullOrEmpty((string)rk.GetValue(AUTOSTART_KEY_NAME, null));
+            using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(AUTOSTART_REGISTRY_KEY_PATH))
+            {
+                return !String.IsNullOrEmpty((string)rk.GetValue(AUTOSTART_KEY_NAME, null));
+            }
         }
 
         private void SetUserAutoStart(bool enable)
@@ -553,15 +555,19 @@ namespace ValriDex
             {
                 if (enable)
                 {
-                    RegistryKey rk = Registry.CurrentUser.OpenSubKey(AUTOSTART_REGISTRY_KEY_PATH, true);
-                    rk.SetValue(AUTOSTART_KEY_NAME, Application.ExecutablePath);
+                    using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(AUTOSTART_REGISTRY_KEY_PATH, true))
+                    {
+                        rk.SetValue(AUTOSTART_KEY_NAME, Application.ExecutablePath);
+                    }
                 }
                 else
                 {
-                    RegistryKey rk = Registry.CurrentUser.OpenSubKey(AUTOSTART_REGISTRY_KEY_PATH, true);
-                    if (rk.GetValue(AUTOSTART_KEY_NAME, null) != null)
+                    using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(AUTOSTART_REGISTRY_KEY_PATH, true))
                     {
-                        rk.DeleteValue(AUTOSTART_KEY_NAME);
+                        if (rk.GetValue(AUTOSTART_KEY_NAME, null) != null)
+                        {
+                            rk.DeleteValue(AUTOSTART_KEY_NAME);
+                        }
                     }
                 }
             }

@@ -301,8 +301,8 @@ namespace ValriDex
             return buf;
         }
 
-        string currentUploadFile;
-        FileInfo tempFile;
+        // the temp file of each upload in progress, by file name; clients upload at the same time
+        Dictionary<string, FileInfo> uploadTempFiles = new Dictionary<string, FileInfo>();
 
         /// <summary>
         /// Used to upload file data into the server
@@ -322,31 +322,19 @@ namespace ValriDex
             CheckAuthentication(authentication);
             Log.Debug("Uploading data for file " + file);
             var uploadPath = GetUploadPath(file);
+            FileInfo tempFile;
 
-            if (!string.IsNullOrEmpty(currentUploadFile))
+            lock (uploadTempFiles)
             {
-                if (currentUploadFile != file)
-                {
-                    if (tempFile != null)
-                    {
-                        if (tempFile.Exists)
-                        {
-                            tempFile.Delete();
-                        }
-                        currentUploadFile = null;
-                        tempFile = null;
-                    }
-                }
-
+                uploadTempFiles.TryGetValue(file, out tempFile);
             }
 
-            if (string.IsNullOrEmpty(currentUploadFile))
+            if (tempFile == null)
             {
                 if (startByte != 0)
                 {
                     throw new Exception("Cannot create a new upload and start on byte not 0");
                 }
-                currentUploadFile = file;
                 tempFile = new FileInfo(System.IO.Path.GetTempFileName());
                 //write out temp file but zero fill to given length
                 using (var fs = System.IO.File.OpenWrite(tempFile.FullName))
@@ -357,7 +345,10 @@ namespace ValriDex
                     }
                     fs.Close();
                 }
-
+                lock (uploadTempFiles)
+                {
+                    uploadTempFiles[file] = tempFile;
+                }
             }
 
             //write the data
@@ -404,8 +395,10 @@ namespace ValriDex
                     Log.Error("Error adding to library", e);
                 }
 
-                tempFile = null;
-                currentUploadFile = null;
+                lock (uploadTempFiles)
+                {
+                    uploadTempFiles.Remove(file);
+                }
                 Log.Debug("Done uploading for file " + file);
                 return true;
             }

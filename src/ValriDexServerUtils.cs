@@ -9,7 +9,7 @@ namespace ValriDex
         public static string RemoveQuestionFromExtension(string ext)
         {
             int index = ext.IndexOf('?');
-            if (index > 0)
+            if (index >= 0)
             {
                 ext = ext.Substring(0, index);
             }

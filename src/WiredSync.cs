@@ -105,7 +105,7 @@ namespace ValriDex
 
                         transport.Close();
                     }
-                    if (DateTime.Now.ToUniversalTime().Subtract(DateTime.Parse(wiredSyncComplete.Lastsynctime)).TotalHours <= 12.0d)
+                    if (DateTime.Now.ToUniversalTime().Subtract(DateTime.Parse(wiredSyncComplete.Lastsynctime).ToUniversalTime()).TotalHours <= 12.0d)
                     {
                         Log.Debug("Skipping since last sync is less than 12 hours");
                         syncRunning = false;
@@ -318,9 +318,9 @@ namespace ValriDex
             List<string> checkFiles = new List<string>();
 
             NotifySetStatus(Strings.RemovingOldFiles, "");
-            foreach (KeyValuePair<string, List<PlaylistFileInfo>> kvp in playlistFiles)
+            foreach (KeyValuePair<string, List<PlaylistFileInfo>> kvp in playlistFiles.Concat(artistFiles).Concat(genreFiles))
             {
-                if (this.wirelessSyncInfo.Syncplaylists.Contains(kvp.Key))
+                if (this.wirelessSyncInfo.Syncplaylists.Contains(kvp.Key) || this.wirelessSyncInfo.Syncartists.Contains(kvp.Key) || this.wirelessSyncInfo.Syncgenres.Contains(kvp.Key))
                 {
                     foreach (var playlistFile in kvp.Value)
                     {
@@ -377,7 +377,7 @@ namespace ValriDex
                 return;
             }
             FileInfo[] files = directory.GetFiles();
-            if (files.Length == 0 || (files.Length == 1 && files[0].Name.ToLower() == "albumart.jpg"))
+            if (directory.GetDirectories().Length == 0 && (files.Length == 0 || (files.Length == 1 && files[0].Name.ToLower() == "albumart.jpg")))
             {
                 //directory empty
                 directory.Delete(true);
@@ -495,7 +495,14 @@ namespace ValriDex
                         }
                         // add song to library
                         IiTunesHelper iTunesHelper = ITunesHelperFactory.GetHelper();
-                        iTunesHelper.AddSongToLibrary(copyToFilePath.FullName, wirelessSyncInfo.Uploadplaylists.Playlists);
+                        try
+                        {
+                            iTunesHelper.AddSongToLibrary(copyToFilePath.FullName, wirelessSyncInfo.Uploadplaylists.Playlists);
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.Error("Error adding to library", ex);
+                        }
                         wiredSyncComplete.Amazonmp3files.Add("/" + relFilename.Replace('\\', '/'));
                     }
                 }
@@ -558,9 +565,9 @@ namespace ValriDex
                                 DriveInfo valriDexDriveInfo = new DriveInfo(playlistFilePathInfo.FullName.Substring(0, 1));
                                 FileInfo playlistSongInfo = new FileInfo(playlistFileInfo.FileLocation);
 
-                                if (valriDexDriveInfo.AvailableFreeSpace < playlistSongInfo.Length)
+                                if (!playlistSongInfo.Exists || valriDexDriveInfo.AvailableFreeSpace < playlistSongInfo.Length)
                                 {
-                                    Log.Debug("out of drive space for file: " + playlistFileInfo.FileLocation);
+                                    Log.Debug("missing or out of drive space for file: " + playlistFileInfo.FileLocation);
                                 }
                                 else
                                 {
@@ -596,9 +603,10 @@ namespace ValriDex
 
                     NotifySetStatus(playlistName + " " + Strings.Playlist, "");
                     // wait for album art to finish copying
-                    if (this.manualResetEvents.Count > 0)
+                    foreach (ManualResetEvent manualResetEvent in this.manualResetEvents)
                     {
-                        WaitHandle.WaitAll(this.manualResetEvents.ToArray());
+                        manualResetEvent.WaitOne();
+                        manualResetEvent.Close();
                     }
                     this.manualResetEvents.Clear();
 
@@ -698,9 +706,9 @@ namespace ValriDex
                                 DriveInfo valriDexDriveInfo = new DriveInfo(playlistFilePathInfo.FullName.Substring(0, 1));
                                 FileInfo playlistSongInfo = new FileInfo(playlistFileInfo.FileLocation);
 
-                                if (valriDexDriveInfo.AvailableFreeSpace < playlistSongInfo.Length)
+                                if (!playlistSongInfo.Exists || valriDexDriveInfo.AvailableFreeSpace < playlistSongInfo.Length)
                                 {
-                                    Log.Debug("out of drive space for file: " + playlistFileInfo.FileLocation);
+                                    Log.Debug("missing or out of drive space for file: " + playlistFileInfo.FileLocation);
                                 }
                                 else
                                 {
@@ -734,9 +742,10 @@ namespace ValriDex
                         }
                     }
                     // wait for album art to finish copying
-                    if (this.manualResetEvents.Count > 0)
+                    foreach (ManualResetEvent manualResetEvent in this.manualResetEvents)
                     {
-                        WaitHandle.WaitAll(this.manualResetEvents.ToArray());
+                        manualResetEvent.WaitOne();
+                        manualResetEvent.Close();
                     }
                     this.manualResetEvents.Clear();
                     wiredSyncComplete.Syncartists.Add(copiedPlaylist);
@@ -788,9 +797,9 @@ namespace ValriDex
                                 DriveInfo valriDexDriveInfo = new DriveInfo(playlistFilePathInfo.FullName.Substring(0, 1));
                                 FileInfo playlistSongInfo = new FileInfo(playlistFileInfo.FileLocation);
 
-                                if (valriDexDriveInfo.AvailableFreeSpace < playlistSongInfo.Length)
+                                if (!playlistSongInfo.Exists || valriDexDriveInfo.AvailableFreeSpace < playlistSongInfo.Length)
                                 {
-                                    Log.Debug("out of drive space for file: " + playlistFileInfo.FileLocation);
+                                    Log.Debug("missing or out of drive space for file: " + playlistFileInfo.FileLocation);
                                 }
                                 else
                                 {
@@ -825,9 +834,10 @@ namespace ValriDex
                         }
                     }
                     // wait for album art to finish copying
-                    if (this.manualResetEvents.Count > 0)
+                    foreach (ManualResetEvent manualResetEvent in this.manualResetEvents)
                     {
-                        WaitHandle.WaitAll(this.manualResetEvents.ToArray());
+                        manualResetEvent.WaitOne();
+                        manualResetEvent.Close();
                     }
                     this.manualResetEvents.Clear();
                     wiredSyncComplete.Syncgenres.Add(copiedPlaylist);

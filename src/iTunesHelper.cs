@@ -104,6 +104,8 @@ namespace ValriDex
         /// tempPlayCounts under that lock.
         /// </summary>
         private Dictionary<string, UpdatePlayCount> persistentIdPlayCounts = new Dictionary<string, UpdatePlayCount>();
+        /// <summary>The batch the two caches hold, so that a write-back clears only its own.</summary>
+        private List<UpdatePlayCount> cachedPlayCounts;
 
         //Methods
         public iTunesHelper()
@@ -563,7 +565,7 @@ namespace ValriDex
         /// ID is tried first. The database ID is the fallback only when no persistent entry
         /// matched. Play count keeps the larger value, and a rating is applied only when it is 0 or
         /// more, so a negative rating means "no change". The play date is replaced only when the
-        /// cached date is later.
+        /// cached date is later, and an empty cached date leaves it as it is.
         /// </summary>
         private void UpdatePlaylistFilesWithCachedCounts(List<PlaylistFileInfo> playlistFile, Dictionary<int, UpdatePlayCount> countCache, Dictionary<string, UpdatePlayCount> persistentCountCache)
         {
@@ -582,9 +584,9 @@ namespace ValriDex
                     continue;
                 pfi.Playcount = pfi.Playcount < cache.Newplaycount ? cache.Newplaycount : pfi.Playcount;
                 pfi.Rating = cache.Newrating >= 0 ? cache.Newrating : pfi.Rating;
-                // DateTime.Parse throws on an empty or malformed date. Here that would stop the
-                // whole listing, because the exception is caught by the caller's outer handler and
-                // not by the per-track one.
+                // An empty date leaves the play date as it is, as the write-back does.
+                if (String.IsNullOrEmpty(cache.Newplaydate))
+                    continue;
                 DateTime cachePlayDate = DateTime.Parse(cache.Newplaydate).ToUniversalTime();
                 // Lastplaydate was written in the fixed "yyyy-MM-ddTHH:mm:ssZ" form, so it parses
                 // as UTC. Both sides are normalised with ToUniversalTime before they are compared.
@@ -737,7 +739,7 @@ namespace ValriDex
         /// <summary>
         /// Adds the file to the library, then adds the first resulting track to every user playlist
         /// whose name is in the list. Name matching is exact. The method returns once the add
-        /// finishes or 8 minutes pass. Exceptions are captured but never reported to the caller.
+        /// finishes or 8 minutes pass. A timeout or an error is thrown to the caller.
         /// </summary>
         public void AddSongToLibrary(String fileLocation, List<String> playlists)
         {
@@ -782,7 +784,19 @@ namespace ValriDex
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            thread.Join(ITUNES_COMMAND_TIMEOUT);
+            bool finished = thread.Join(ITUNES_COMMAND_TIMEOUT);
+            if (!finished)
+            {
+                Log.Error("Timeout adding song to library");
+                throw new ITunesTimeoutException() { Why = "Timeout adding song to library " + fileLocation };
+            }
+            if (ex != null)
+            {
+                ValriDexException e = new ValriDexException();
+                e.Why = ex.ToString();
+                Log.Info("Rethrowing exception", ex);
+                throw e;
+            }
         }
 
         /// <summary>
@@ -799,6 +813,7 @@ namespace ValriDex
             {
                 tempPlayCounts.Clear();
                 persistentIdPlayCounts.Clear();
+                cachedPlayCounts = newplaycounts;
                 foreach (UpdatePlayCount count in newplaycounts)
                 {
                     if (count.Persistentid != null && count.Persistentid.Length > 0)
@@ -870,7 +885,8 @@ namespace ValriDex
                         // be parseable, or the exception ends the whole update loop.
                         if (count.Newplaydate != null && count.Newplaydate.Length > 0)
                         {
-                            DateTime date = DateTime.Parse(count.Newplaydate).ToUniversalTime();
+                            // PlayedDate is local time, as the library keeps it.
+                            DateTime date = DateTime.Parse(count.Newplaydate);
                             if (track.PlayedDate < date)
                             {
                                 track.PlayedDate = date;
@@ -896,11 +912,14 @@ namespace ValriDex
                     // Listings after this point show only what the library itself holds.
                     if (iTunes != null)
                         ReleaseItunes(iTunes);
-                    // Clear even if there is an error
+                    // Clear even if there is an error, unless a later batch has replaced this one
                     lock (tempPlayCounts)
                     {
-                        tempPlayCounts.Clear();
-                        persistentIdPlayCounts.Clear();
+                        if (cachedPlayCounts == newplaycounts)
+                        {
+                            tempPlayCounts.Clear();
+                            persistentIdPlayCounts.Clear();
+                        }
                     }
                 }
             });
@@ -956,9 +975,10 @@ namespace ValriDex
                         foreach (iTunesLib.IITArtwork art in artCol)
                         {
                             // GetTempFileName creates an empty file. Because the extension is
-                            // appended, the image is saved to a second path, and only that second
-                            // path is deleted afterwards.
-                            string tempArtFile = System.IO.Path.GetTempFileName();
+                            // appended, the image is saved to a second path; both are deleted
+                            // afterwards.
+                            string tempFileName = System.IO.Path.GetTempFileName();
+                            string tempArtFile = tempFileName;
                             switch (art.Format)
                             {
                                 case iTunesLib.ITArtworkFormat.ITArtworkFormatBMP:
@@ -972,31 +992,42 @@ namespace ValriDex
                                     break;
                                 default:
                                     // Other formats are skipped and the next artwork is tried.
+                                    File.Delete(tempFileName);
                                     continue;
                             }
 
-                            Log.Debug("Getting artwork from itunes to file " + tempArtFile);
-                            art.SaveArtworkToFile(tempArtFile);
-                            Log.Debug("Done getting artwork from itunes to file " + tempArtFile);
-                            Log.Debug("Converting artwork from itunes to jpg memory stream " + tempArtFile);
-                            System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(tempArtFile);
-                            Log.Debug("Reading");
-                            System.Drawing.Image artUnresized = bmp; 
-                            Log.Debug("resizing");
-                            // GetThumbnailImage ignores aspect ratio, so non-square art is
-                            // stretched to 400 by 400.
-                            System.Drawing.Image artResized = artUnresized.GetThumbnailImage(400, 400, null, IntPtr.Zero);
-                            artUnresized.Dispose();
-                            artUnresized = null;
-                            MemoryStream artMs = new MemoryStream();
-                            Log.Debug("making jpg");
-                            artResized.Save(artMs, System.Drawing.Imaging.ImageFormat.Jpeg);
-                            Log.Debug("saving to data array");
-                            data = artMs.ToArray();
-                            Log.Debug("Data len: " + data.Length);
-                            bmp.Dispose();
-                            artMs.Close();
-                            File.Delete(tempArtFile);
+                            System.Drawing.Bitmap bmp = null;
+                            try
+                            {
+                                Log.Debug("Getting artwork from itunes to file " + tempArtFile);
+                                art.SaveArtworkToFile(tempArtFile);
+                                Log.Debug("Done getting artwork from itunes to file " + tempArtFile);
+                                Log.Debug("Converting artwork from itunes to jpg memory stream " + tempArtFile);
+                                bmp = new System.Drawing.Bitmap(tempArtFile);
+                                Log.Debug("Reading");
+                                System.Drawing.Image artUnresized = bmp; 
+                                Log.Debug("resizing");
+                                // GetThumbnailImage ignores aspect ratio, so non-square art is
+                                // stretched to 400 by 400.
+                                System.Drawing.Image artResized = artUnresized.GetThumbnailImage(400, 400, null, IntPtr.Zero);
+                                artUnresized.Dispose();
+                                artUnresized = null;
+                                MemoryStream artMs = new MemoryStream();
+                                Log.Debug("making jpg");
+                                artResized.Save(artMs, System.Drawing.Imaging.ImageFormat.Jpeg);
+                                artResized.Dispose();
+                                Log.Debug("saving to data array");
+                                data = artMs.ToArray();
+                                Log.Debug("Data len: " + data.Length);
+                                artMs.Close();
+                            }
+                            finally
+                            {
+                                if (bmp != null)
+                                    bmp.Dispose();
+                                File.Delete(tempArtFile);
+                                File.Delete(tempFileName);
+                            }
                             // Only the first artwork that converts is returned.
                             break;
                         }

@@ -8,6 +8,7 @@ using log4net;
 using ValriDex;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using Id3Lib;
 using Mp3Lib;
 using System.Text.RegularExpressions;
@@ -78,6 +79,8 @@ namespace ValriDex
         // Cache playcounts so they dont have to download files
         private Dictionary<int,UpdatePlayCount> tempPlayCounts = new Dictionary<int,UpdatePlayCount>();
         private Dictionary<String, UpdatePlayCount> tempPersistentIdPlayCounts = new Dictionary<String, UpdatePlayCount>();
+        // The batch the cache holds, so that an updater thread clears only its own
+        private List<UpdatePlayCount> cachedPlayCounts;
 
         #region constructors
         /// <summary>
@@ -349,6 +352,7 @@ namespace ValriDex
             {
                 tempPlayCounts.Clear();
                 tempPersistentIdPlayCounts.Clear();
+                cachedPlayCounts = newplaycounts;
                 // Cache play counts
                 foreach (var pi in newplaycounts)
                 {
@@ -367,19 +371,31 @@ namespace ValriDex
         }
 
         /// <summary>
-        /// Runs on the updater thread. The cache is cleared only after the player update returns.
-        /// If the update throws, the cache is left as it is and the exception ends this thread.
+        /// Runs on the updater thread. The cache is cleared only after the player update returns,
+        /// and only while it still holds this batch. If the update throws, the error is logged, the
+        /// cache is left as it is and this thread ends.
         /// </summary>
         void UpdateSongs(Object o)
         {
             // Update the real itunes file
             List<UpdatePlayCount> rating = (List<UpdatePlayCount>)o;
-            realiTuneshelper.UpdatePlayedSkippedCounts(rating);
+            try
+            {
+                realiTuneshelper.UpdatePlayedSkippedCounts(rating);
+            }
+            catch (Exception e)
+            {
+                Log.Error("Error updating play counts", e);
+                return;
+            }
             // clear the cache
             lock (tempPlayCounts)
             {
-                tempPersistentIdPlayCounts.Clear();
-                tempPlayCounts.Clear();
+                if (cachedPlayCounts == rating)
+                {
+                    tempPersistentIdPlayCounts.Clear();
+                    tempPlayCounts.Clear();
+                }
             }
         }
 
@@ -529,7 +545,7 @@ namespace ValriDex
             sourceImage.Dispose();
             resizedImage.Save(ms, ImageFormat.Jpeg);
             resizedImage.Dispose();
-            return ms.GetBuffer();
+            return ms.ToArray();
         }
 
         private PlaylistFileInfo GetTrackInfo(XPathDocument doc, String trackID, Dictionary<int,UpdatePlayCount> cachePlayCounts, Dictionary<String, UpdatePlayCount> cachePersistentIdPlayCounts)
@@ -677,9 +693,10 @@ namespace ValriDex
                     retval.Playcount = retval.Playcount < up.Newplaycount ? up.Newplaycount : retval.Playcount;
                     // Use cached vlaue is greated than 0
                     retval.Rating = up.Newrating >= 0 ? up.Newrating : retval.Rating;
-                    // Set last play date
-                    DateTime cachedPlayDate = DateTime.Parse(up.Newplaydate).ToUniversalTime();
-                    DateTime actualPlayDate = DateTime.Parse(retval.Lastplaydate).ToUniversalTime();
+                    // Set last play date; an empty one leaves it as it is
+                    DateTime cachedPlayDate = String.IsNullOrEmpty(up.Newplaydate) ? DateTime.MinValue : DateTime.Parse(up.Newplaydate).ToUniversalTime();
+                    // read as UTC directly: the never-played MinValue has no local time behind UTC
+                    DateTime actualPlayDate = DateTime.Parse(retval.Lastplaydate, null, DateTimeStyles.AdjustToUniversal);
                     if (actualPlayDate < cachedPlayDate)
                     {
                         retval.Lastplaydate = up.Newplaydate;

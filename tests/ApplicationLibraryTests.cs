@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using Xunit;
 
@@ -53,14 +54,23 @@ namespace ValriDex.Tests
             phone.UpdateSongCounts(new List<UpdatePlayCount> { new UpdatePlayCount { Databaseid = uploaded.Databaseid, Newplaycount = 1, Newskipcount = 0, Newplaydate = "2025-01-01T00:00:00Z", Newrating = -1 } });
             song = phone.GetArtistFiles("Upload Artist").Single();
             Assert.Equal(new object[] { 7, 2, 80, "2026-03-01T10:00:00Z" }, new object[] { song.Playcount, song.Skipcount, song.Rating, song.Lastplaydate });
+
+            // counts still being written back are merged into listings; an empty date leaves the date
+            var helper = new iTunesHelper();
+            var cache = (Dictionary<string, UpdatePlayCount>)typeof(iTunesHelper).GetField("persistentIdPlayCounts", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(helper);
+            cache[uploaded.Persistentid] = new UpdatePlayCount { Persistentid = uploaded.Persistentid, Newplaycount = 9, Newplaydate = "", Newrating = -1 };
+            song = helper.GetArtistFiles("Upload Artist").Single();
+            Assert.Equal(new object[] { 9, "2026-03-01T10:00:00Z" }, new object[] { song.Playcount, song.Lastplaydate });
         }
 
         [Fact]
         public void AlbumArtFromTheLibraryArtwork()
         {
+            string[] tempFiles = Directory.GetFiles(Path.GetTempPath());
             Assert.Equal(new System.Drawing.Size(400, 400), TestLibrary.ImageSize(phone.GetAlbumArt(uploaded.Databaseid, uploaded.Persistentid)));
             Assert.Equal(new System.Drawing.Size(400, 400), TestLibrary.ImageSize(phone.GetAlbumArt(uploaded.Databaseid, null)));
             Assert.Empty(phone.GetAlbumArt(uploaded.Databaseid + 1000, null));
+            Assert.Empty(Directory.GetFiles(Path.GetTempPath()).Except(tempFiles));
         }
     }
 }

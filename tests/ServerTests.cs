@@ -81,11 +81,17 @@ namespace ValriDex.Tests
         {
             byte[] data = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
             byte[] hash = MD5.Create().ComputeHash(data);
+            byte[] other = data.Reverse().ToArray();
+            byte[] otherHash = MD5.Create().ComputeHash(other);
+            // a second phone uploads to the same server meanwhile
             Assert.False(phone.UploadFileData("Uploads/new.mp3", 0, data.Length, data.Take(1000).ToArray(), hash));
+            Assert.False(phone.UploadFileData("Uploads/other.mp3", 0, other.Length, other.Take(1000).ToArray(), otherHash));
             Assert.True(phone.UploadFileData("Uploads/new.mp3", 1000, data.Length, data.Skip(1000).ToArray(), hash));
+            Assert.True(phone.UploadFileData("Uploads/other.mp3", 1000, other.Length, other.Skip(1000).ToArray(), otherHash));
 
             string uploaded = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyMusic), "amazonmp3", "Uploads", "new.mp3");
             Assert.Equal(data, File.ReadAllBytes(uploaded));
+            Assert.Equal(other, File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(uploaded), "other.mp3")));
         }
 
         [Fact]

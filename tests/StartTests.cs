@@ -172,17 +172,24 @@ namespace ValriDex.Tests
         [Fact]
         public void AutoStartIsWrittenAndRemoved()
         {
-            RegistryKey run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
+            // read through a new key each time: under Mono a key left open misses what others write and close
+            Func<object> run = () =>
+            {
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                {
+                    return key.GetValue("ValriDex");
+                }
+            };
             OpenSettings();
             Control<CheckBox>("autoStartCheckBox").Checked = true;
             Control<Button>("okButton").PerformClick();
-            Assert.Equal(Application.ExecutablePath, run.GetValue("ValriDex"));
+            Assert.Equal(Application.ExecutablePath, run());
 
             OpenSettings();
             Assert.True(Control<CheckBox>("autoStartCheckBox").Checked);
             Control<CheckBox>("autoStartCheckBox").Checked = false;
             Control<Button>("okButton").PerformClick();
-            Assert.Null(run.GetValue("ValriDex"));
+            Assert.Null(run());
         }
 
         private string Receive(IPAddress address, Action send)

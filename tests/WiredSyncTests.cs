@@ -32,6 +32,10 @@ namespace ValriDex.Tests
                     }
                     helper.AddSongToLibrary(TestLibrary.MakeSong(Path.Combine(TestLibrary.Songs, "Road", "1.mp3"), "Road 1", "Road Artist", "Road Genre", TestLibrary.Jpeg(20, 20)), new List<string> { "Road" });
                     helper.AddSongToLibrary(TestLibrary.MakeSong(Path.Combine(TestLibrary.Songs, "Road", "2.mp3"), "Road 2", "Road Artist", "Road Genre", null), new List<string> { "Road" });
+                    helper.AddSongToLibrary(TestLibrary.MakeSong(Path.Combine(TestLibrary.Songs, "Lost", "1.mp3"), "Lost 1", "Lost Artist", "Lost Genre", null), new List<string>());
+                    string moved = TestLibrary.MakeSong(Path.Combine(TestLibrary.Songs, "Lost", "2.mp3"), "Lost 2", "Lost Artist", "Lost Genre", null);
+                    helper.AddSongToLibrary(moved, new List<string>());
+                    File.Delete(moved);
                     libraryMade = true;
                 }
             }
@@ -143,6 +147,30 @@ namespace ValriDex.Tests
             Assert.Equal(new[] { "Road Artist" }, done.Syncartists.Select(p => p.Name));
             Assert.True((DateTime.UtcNow - DateTime.Parse(done.Lastsynctime).ToUniversalTime()).TotalMinutes < 5);
             Assert.Equal(9, new iTunesHelper().GetPlaylistFiles("Road")[0].Playcount);
+        }
+
+        [Fact]
+        public void ArtistSyncKeepsItsSyncedSongsAndSkipsMissingOnes()
+        {
+            FileInfo syncFile = Drive("Drive4", new WiredSyncInfo { Syncartists = new List<string> { "Road Artist", "Lost Artist" } });
+            DirectoryInfo dir = syncFile.Directory;
+            // synced before: the artist's songs, and an album since gone from the library
+            string[] road = new iTunesHelper().GetArtistFiles("Road Artist").Select(f => Path.Combine("Road Artist", "Album", f.SongName + "_" + f.Persistentid + ".mp3")).ToArray();
+            Directory.CreateDirectory(Path.Combine(dir.FullName, "Road Artist", "Album"));
+            foreach (string song in road)
+            {
+                File.WriteAllText(Path.Combine(dir.FullName, song), "synced before");
+            }
+            Directory.CreateDirectory(Path.Combine(dir.FullName, "Road Artist", "Old Album"));
+            File.WriteAllText(Path.Combine(dir.FullName, "Road Artist", "Old Album", "old.mp3"), "old");
+
+            new WiredSync(syncFile).DoSync();
+
+            Assert.All(road, song => Assert.Equal("synced before", File.ReadAllText(Path.Combine(dir.FullName, song))));
+            Assert.False(Directory.Exists(Path.Combine(dir.FullName, "Road Artist", "Old Album")));
+            PlaylistFileInfo lost = new iTunesHelper().GetArtistFiles("Lost Artist").First();
+            Assert.Equal(road.Concat(new[] { Path.Combine("Lost Artist", "Album", "Lost 1_" + lost.Persistentid + ".mp3") }).OrderBy(f => f), Songs(dir));
+            Assert.Equal(new[] { "Lost 1" }, ReadDone(dir).Syncartists.Single(a => a.Name == "Lost Artist").Syncfiles.Select(f => f.SongName));
         }
 
         [Fact]

@@ -51,7 +51,17 @@ namespace ValriDex.Tests
         private class HeldWriteBack : IiTunesHelper
         {
             public readonly ManualResetEvent Release = new ManualResetEvent(false);
-            public void UpdatePlayedSkippedCounts(List<UpdatePlayCount> newplaycounts) { Release.WaitOne(); }
+            public readonly ManualResetEvent Failed = new ManualResetEvent(false);
+            public bool Fails;
+            public void UpdatePlayedSkippedCounts(List<UpdatePlayCount> newplaycounts)
+            {
+                Release.WaitOne();
+                if (Fails)
+                {
+                    Failed.Set();
+                    throw new InvalidOperationException("iTunes is busy");
+                }
+            }
             public string GetItunesVersion() { throw new NotSupportedException(); }
             public List<string> GetPlaylists() { throw new NotSupportedException(); }
             public List<string> GetArtist() { throw new NotSupportedException(); }
@@ -76,12 +86,15 @@ namespace ValriDex.Tests
                 {
                     new UpdatePlayCount { Persistentid = "00000000000000A1", Databaseid = 999, Newplaycount = 10, Newskipcount = 0, Newplaydate = "2026-06-01T00:00:00Z", Newrating = -1 },
                     new UpdatePlayCount { Databaseid = 102, Newplaycount = 1, Newskipcount = 0, Newplaydate = "2020-01-01T00:00:00Z", Newrating = 0 },
+                    new UpdatePlayCount { Databaseid = 101, Newplaycount = 4, Newskipcount = 0, Newplaydate = "", Newrating = -1 },
                 });
                 List<PlaylistFileInfo> files = phone.GetPlaylistFiles("Mix");
                 PlaylistFileInfo a = files.First(f => f.SongName == "Song A");
                 Assert.Equal(new object[] { 10, 60, "2026-06-01T00:00:00Z" }, new object[] { a.Playcount, a.Rating, a.Lastplaydate });
                 PlaylistFileInfo c = files.First(f => f.SongName == "Song C");
                 Assert.Equal(new object[] { 5, 0, "2026-01-01T00:00:00Z" }, new object[] { c.Playcount, c.Rating, c.Lastplaydate });
+                PlaylistFileInfo b = files.First(f => f.SongName == "Song B");
+                Assert.Equal(new object[] { 4, "0001-01-01T00:00:00Z" }, new object[] { b.Playcount, b.Lastplaydate });
 
                 held.Release.Set();
                 for (int i = 0; i < 50 && phone.GetPlaylistFiles("Mix")[0].Playcount != 3; i++)
@@ -89,11 +102,19 @@ namespace ValriDex.Tests
                     Thread.Sleep(100);
                 }
                 Assert.Equal(3, phone.GetPlaylistFiles("Mix")[0].Playcount);
+
+                // a failed write-back leaves the counts cached, and the program running
+                held.Fails = true;
+                phone.UpdateSongCounts(new List<UpdatePlayCount> { new UpdatePlayCount { Databaseid = 100, Newplaycount = 8, Newskipcount = 0, Newplaydate = "", Newrating = -1 } });
+                Assert.True(held.Failed.WaitOne(5000));
+                Thread.Sleep(200);
+                Assert.Equal(8, phone.GetPlaylistFiles("Mix")[0].Playcount);
             }
             finally
             {
                 held.Release.Set();
                 real.SetValue(iTunesXmlReader.INSTANCE, original);
+                phone.UpdateSongCounts(new List<UpdatePlayCount>());
             }
         }
     }

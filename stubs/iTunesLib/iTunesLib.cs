@@ -657,9 +657,10 @@ namespace iTunesLib
             }
             set
             {
+                // a COM DATE carries no kind: the library keeps local time
                 lock (Library.Sync)
                 {
-                    playedDate = value;
+                    playedDate = DateTime.SpecifyKind(value, DateTimeKind.Unspecified);
                 }
             }
         }
