@@ -11,11 +11,11 @@ namespace ValriDex
     {
         string GetItunesVersion();
         List<string> GetPlaylists();
-        List<string> GetArtist();
+        List<string> GetArtists();
         List<string> GetGenres();
         List<PlaylistFileInfo> GetPlaylistFiles(string playlistName);
         List<PlaylistFileInfo> GetArtistFiles(string artistName);
-        List<PlaylistFileInfo> GetGenre(string genre);
+        List<PlaylistFileInfo> GetGenreFiles(string genre);
         void AddSongToLibrary(String fileLocation, List<String> playlists);
         void UpdatePlayedSkippedCounts(List<UpdatePlayCount> newplaycounts);
         byte[] GetArtwork(int trackID, string persistentId);

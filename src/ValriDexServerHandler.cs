@@ -36,8 +36,7 @@ namespace ValriDex
             Log.Debug("Getting playlistNames");
             try
             {
-                List<string> results = null;
-                results = itunesHelper.GetPlaylists();
+                List<string> results = itunesHelper.GetPlaylists();
                 Log.Debug("Done getting playlistNames");
                 return results;
             }
@@ -59,9 +58,7 @@ namespace ValriDex
 
             Thrift.Protocol.TBinaryProtocol tp = new Thrift.Protocol.TBinaryProtocol(transport);
             data.Write(tp);
-            byte[] buf = ms.ToArray();
-            byte[] gzbuf = GZipStream(buf);
-            return gzbuf;
+            return GZipStream(ms.ToArray());
         }
 
         public List<string> getArtistNames()
@@ -70,8 +67,7 @@ namespace ValriDex
             Log.Debug("Getting artist Names");
             try
             {
-                List<string> results = null;
-                results = itunesHelper.GetArtist();
+                List<string> results = itunesHelper.GetArtists();
                 Log.Debug("Done getting artist Names");
                 return results;
             }
@@ -92,9 +88,7 @@ namespace ValriDex
 
             var tp = new Thrift.Protocol.TBinaryProtocol(transport);
             data.Write(tp);
-            byte[] buf = ms.ToArray();
-            byte[] gzbuf = GZipStream(buf);
-            return gzbuf;
+            return GZipStream(ms.ToArray());
         }
 
         public List<string> getGenreNames()
@@ -102,8 +96,7 @@ namespace ValriDex
             Log.Debug("Getting Genre Names");
             try
             {
-                List<string> results = null;
-                results = itunesHelper.GetGenres();
+                List<string> results = itunesHelper.GetGenres();
                 Log.Debug("Done getting Genre Names");
                 return results;
             }
@@ -124,12 +117,10 @@ namespace ValriDex
             var transport = new TStreamTransport(null, ms);
             var tp = new Thrift.Protocol.TBinaryProtocol(transport);
             data.Write(tp);
-            byte[] buf = ms.ToArray();
-            byte[] gzbuf = GZipStream(buf);
-            return gzbuf;
+            return GZipStream(ms.ToArray());
         }
 
-        static ManualResetEvent mre = new ManualResetEvent(true);
+        static ManualResetEvent playCountUpdateDone = new ManualResetEvent(true);
         readonly HashSet<string> allowedFiles = new HashSet<string>();
 
         private void allowSongs(List<PlaylistFileInfo> playlistFiles)
@@ -148,9 +139,8 @@ namespace ValriDex
             Log.Debug("Getting playlist files for " + playlistName);
             try
             {
-                List<PlaylistFileInfo> results = new List<PlaylistFileInfo>(); ;
-                mre.WaitOne();
-                results = itunesHelper.GetPlaylistFiles(playlistName);
+                playCountUpdateDone.WaitOne();
+                List<PlaylistFileInfo> results = itunesHelper.GetPlaylistFiles(playlistName);
                 allowSongs(results);
                 return results;
             }
@@ -172,9 +162,7 @@ namespace ValriDex
             var tp = new Thrift.Protocol.TBinaryProtocol(transport);
             data.Write(tp);
             Log.Debug("Done getting playlist files for " + playlistName);
-            byte[] buf = ms.ToArray();
-            byte[] gzbuf = GZipStream(buf);
-            return gzbuf;
+            return GZipStream(ms.ToArray());
         }
 
         public List<PlaylistFileInfo> getArtistFiles(string artistName)
@@ -182,9 +170,8 @@ namespace ValriDex
             Log.Debug("Getting artist files for " + artistName);
             try
             {
-                List<PlaylistFileInfo> results = new List<PlaylistFileInfo>(); ;
-                mre.WaitOne();
-                results = itunesHelper.GetArtistFiles(artistName);
+                playCountUpdateDone.WaitOne();
+                List<PlaylistFileInfo> results = itunesHelper.GetArtistFiles(artistName);
                 allowSongs(results);
                 return results;
             }
@@ -209,9 +196,7 @@ namespace ValriDex
 
             Log.Debug("Done getting artist files for " + artistName);
 
-            byte[] buf = ms.ToArray();
-            byte[] gzbuf = GZipStream(buf);
-            return gzbuf;
+            return GZipStream(ms.ToArray());
         }
 
         public List<PlaylistFileInfo> getGenreFiles(string genreName)
@@ -219,9 +204,8 @@ namespace ValriDex
             Log.Debug("Getting genre files for " + genreName);
             try
             {
-                List<PlaylistFileInfo> results = null;
-                mre.WaitOne();
-                results = itunesHelper.GetGenre(genreName);
+                playCountUpdateDone.WaitOne();
+                List<PlaylistFileInfo> results = itunesHelper.GetGenreFiles(genreName);
                 allowSongs(results);
                 return results;
             }
@@ -244,9 +228,7 @@ namespace ValriDex
             var tp = new Thrift.Protocol.TBinaryProtocol(transport);
             data.Write(tp);
             Log.Debug("Done getting genre files for " + genreName);
-            byte[] buf = ms.ToArray();
-            byte[] gzbuf = GZipStream(buf);
-            return gzbuf;
+            return GZipStream(ms.ToArray());
         }
 
         public byte[] getFileData(Authentication authentication, string file, int startByte, int length)
@@ -313,11 +295,11 @@ namespace ValriDex
         /// <param name="authentication"></param>
         /// <param name="file"></param>
         /// <param name="startByte"></param>
-        /// <param name="totallenth"></param>
+        /// <param name="totalLength"></param>
         /// <param name="data"></param>
         /// <param name="hash"></param>
         /// <returns></returns>
-        public bool uploadFileData(Authentication authentication, string file, int startByte, int totallenth, byte[] data, byte[] hash)
+        public bool uploadFileData(Authentication authentication, string file, int startByte, int totalLength, byte[] data, byte[] hash)
         {
             CheckAuthentication(authentication);
             Log.Debug("Uploading data for file " + file);
@@ -339,7 +321,7 @@ namespace ValriDex
                 //write out temp file but zero fill to given length
                 using (var fs = System.IO.File.OpenWrite(tempFile.FullName))
                 {
-                    for (int i = 0; i < totallenth; i++)
+                    for (int i = 0; i < totalLength; i++)
                     {
                         fs.WriteByte(0);
                     }
@@ -352,7 +334,7 @@ namespace ValriDex
             }
 
             //write the data
-            int length = (totallenth - startByte) < data.Length ? (totallenth - startByte) : data.Length;
+            int length = (totalLength - startByte) < data.Length ? (totalLength - startByte) : data.Length;
             Log.Debug("Writing byte " + startByte + " ");
 
             using (var tempFs = System.IO.File.Open(tempFile.FullName, FileMode.OpenOrCreate))
@@ -363,7 +345,7 @@ namespace ValriDex
                 tempFs.Close();
             }
 
-            if ((totallenth - startByte) <= data.Length)
+            if ((totalLength - startByte) <= data.Length)
             {
                 //got to end - uploaded file should be complete so do hash check
 
@@ -425,12 +407,12 @@ namespace ValriDex
         {
             try
             {
-                mre.Reset();
+                playCountUpdateDone.Reset();
                 itunesHelper.UpdatePlayedSkippedCounts(newplaycounts);
             }
             finally
             {
-                mre.Set();
+                playCountUpdateDone.Set();
             }
         }
 

@@ -152,7 +152,7 @@ namespace ValriDex
         /// Collects each distinct non-null artist across the whole library, in first-seen order.
         /// List.Contains makes this quadratic in the number of distinct artists.
         /// </summary>
-        public List<string> GetArtist()
+        public List<string> GetArtists()
         {
             Log.Info("Getting artists");
             List<string> artists = new List<string>();
@@ -392,7 +392,7 @@ namespace ValriDex
         /// <summary>
         /// Same shape as the artist listing, but matches the genre exactly, with case sensitivity.
         /// </summary>
-        public List<PlaylistFileInfo> GetGenre(string genre)
+        public List<PlaylistFileInfo> GetGenreFiles(string genre)
         {
             List<PlaylistFileInfo> genreFiles = new List<PlaylistFileInfo>();
             Exception ex = null;

@@ -194,7 +194,7 @@ namespace ValriDex
             return retval;
         }
 
-        public List<String> GetArtist()
+        public List<String> GetArtists()
         {
             Log.Debug("GetArtists");
             List<String> retval = GetPlaylistArtistsGenres(ARTIST_XPATH);
@@ -208,7 +208,7 @@ namespace ValriDex
             Dictionary<int,UpdatePlayCount> cachePlayCounts;
             Dictionary<String, UpdatePlayCount> cachePersistentIdPlayCounts;
             // The caches are copied under the lock, so parsing works on a stable snapshot without
-            // holding the lock. The same is done in GetGenre and GetPlaylistFiles.
+            // holding the lock. The same is done in GetGenreFiles and GetPlaylistFiles.
             lock (tempPlayCounts)
             {
                 cachePlayCounts = new Dictionary<int,UpdatePlayCount>(tempPlayCounts);
@@ -246,7 +246,7 @@ namespace ValriDex
             return retval;
         }
 
-        public List<PlaylistFileInfo> GetGenre(String genre)
+        public List<PlaylistFileInfo> GetGenreFiles(String genre)
         {
             Log.Debug("GetGenreFiles");
             List<PlaylistFileInfo> retval = new List<PlaylistFileInfo>();

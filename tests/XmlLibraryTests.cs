@@ -64,11 +64,11 @@ namespace ValriDex.Tests
             }
             public string GetItunesVersion() { throw new NotSupportedException(); }
             public List<string> GetPlaylists() { throw new NotSupportedException(); }
-            public List<string> GetArtist() { throw new NotSupportedException(); }
+            public List<string> GetArtists() { throw new NotSupportedException(); }
             public List<string> GetGenres() { throw new NotSupportedException(); }
             public List<PlaylistFileInfo> GetPlaylistFiles(string playlistName) { throw new NotSupportedException(); }
             public List<PlaylistFileInfo> GetArtistFiles(string artistName) { throw new NotSupportedException(); }
-            public List<PlaylistFileInfo> GetGenre(string genre) { throw new NotSupportedException(); }
+            public List<PlaylistFileInfo> GetGenreFiles(string genre) { throw new NotSupportedException(); }
             public void AddSongToLibrary(string fileLocation, List<string> playlists) { throw new NotSupportedException(); }
             public byte[] GetArtwork(int trackID, string persistentId) { return new byte[0]; }
         }
