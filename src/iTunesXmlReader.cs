@@ -47,7 +47,7 @@ namespace ValriDex
         // elements
         private const String TRACKID_ELEMENT = "Track ID";
         private const String LOCATION_ELEMENT = "Location";
-        private const String ARTIST_ELELMENT = "Artist";
+        private const String ARTIST_ELEMENT = "Artist";
         private const String ALBUM_ELEMENT = "Album";
         private const String ALBUM_ARTIST_ELEMENT = "Album Artist";
         private const String NAME_ELEMENT = "Name";
@@ -98,7 +98,7 @@ namespace ValriDex
         {
             // The default is iTunes\iTunes Music Library.xml under the user's My Music folder. It
             // is replaced when the preferences file names a location.
-            String iTunesXmlFile1 = DEFAULT_ITUNES_XML_FILE;
+            String iTunesXmlFile = DEFAULT_ITUNES_XML_FILE;
             // get user pref file location
             String iTunesPrefs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Apple Computer\\iTunes\\iTunesPrefs.xml");
             try
@@ -115,18 +115,18 @@ namespace ValriDex
                         loc = new XPathDocument(cleanDocument);
                     }
                     XPathNodeIterator iterator = GetIterator(loc, ITUNES_PREF_XML_LIB_LOC);
-                    String iteml = null;
+                    String encodedLocation = null;
                     if (iterator.MoveNext())
                     {
-                        iteml = NotNull(iterator.Current.Value).Replace("\t", "").Replace("\r", "").Replace("\n", "").Trim();
+                        encodedLocation = NotNull(iterator.Current.Value).Replace("\t", "").Replace("\r", "").Replace("\n", "").Trim();
                         // got vlaue
-                        if (iteml.Length > 0)
+                        if (encodedLocation.Length > 0)
                         {
                             // The preference value is Base64 text; once decoded, its bytes are
                             // read as UTF-16 (Encoding.Unicode) to get the library file path. Tabs
                             // and line breaks are stripped first because the plist wraps long data
                             // values across lines, and FromBase64String would reject them.
-                            iTunesXmlFile1 = Encoding.Unicode.GetString(Convert.FromBase64String(iteml));
+                            iTunesXmlFile = Encoding.Unicode.GetString(Convert.FromBase64String(encodedLocation));
                         }
                     }
                 }
@@ -135,7 +135,7 @@ namespace ValriDex
             {
                 Log.Error("Error reading itunesPreferences", e);
             }
-            itunesXmlFileLocation = iTunesXmlFile1;
+            itunesXmlFileLocation = iTunesXmlFile;
 
             // do intial parsing
             try
@@ -158,7 +158,7 @@ namespace ValriDex
 
         #endregion
 
-        #region implementing  ValriDexLibraryReader
+        #region implementing IiTunesHelper
 
         public String ReadiTunesLibraryLocation()
         {
@@ -168,8 +168,7 @@ namespace ValriDex
         public bool ItunesXmlExists()
         {
             // This is true after any successful parse, even when later reparses fail.
-            bool retval = lastReadDoc != null;    // check if last parse succeeded
-            return retval;
+            return lastReadDoc != null;    // check if last parse succeeded
         }
 
         public String GetItunesVersion()
@@ -197,8 +196,7 @@ namespace ValriDex
         public List<String> GetArtists()
         {
             Log.Debug("GetArtists");
-            List<String> retval = GetPlaylistArtistsGenres(ARTIST_XPATH);
-            return retval;
+            return GetPlaylistArtistsGenres(ARTIST_XPATH);
         }
 
         public List<PlaylistFileInfo> GetArtistFiles(String artistName)
@@ -242,8 +240,7 @@ namespace ValriDex
         public List<String> GetGenres()
         {
             Log.Debug("GetGenres");
-            List<String> retval = GetPlaylistArtistsGenres(GENRE_XPATH);
-            return retval;
+            return GetPlaylistArtistsGenres(GENRE_XPATH);
         }
 
         public List<PlaylistFileInfo> GetGenreFiles(String genre)
@@ -286,8 +283,7 @@ namespace ValriDex
         public List<String> GetPlaylists()
         {
             Log.Debug("GetPlaylists");
-            List<String> retval = GetPlaylistArtistsGenres(PLAYLIST_XPATH);
-            return retval;
+            return GetPlaylistArtistsGenres(PLAYLIST_XPATH);
         }
 
         public List<PlaylistFileInfo> GetPlaylistFiles(String playlistName)
@@ -378,10 +374,10 @@ namespace ValriDex
         void UpdateSongs(Object o)
         {
             // Update the real itunes file
-            List<UpdatePlayCount> rating = (List<UpdatePlayCount>)o;
+            List<UpdatePlayCount> playCounts = (List<UpdatePlayCount>)o;
             try
             {
-                realiTuneshelper.UpdatePlayedSkippedCounts(rating);
+                realiTuneshelper.UpdatePlayedSkippedCounts(playCounts);
             }
             catch (Exception e)
             {
@@ -391,7 +387,7 @@ namespace ValriDex
             // clear the cache
             lock (tempPlayCounts)
             {
-                if (cachedPlayCounts == rating)
+                if (cachedPlayCounts == playCounts)
                 {
                     tempPersistentIdPlayCounts.Clear();
                     tempPlayCounts.Clear();
@@ -536,8 +532,7 @@ namespace ValriDex
         {
             var imgStrm = new MemoryStream(data);
             Log.Debug("Reading");
-            var from = new Bitmap(imgStrm);
-            var sourceImage = from;
+            var sourceImage = new Bitmap(imgStrm);
             MemoryStream ms = new MemoryStream();
             // The Folder.jpg and AlbumArt images are re-encoded as a 400x400 JPEG thumbnail. The
             // ID3 picture is returned unchanged.
@@ -621,7 +616,7 @@ namespace ValriDex
                 retval.SongDurationMs = longDuration;
                 // Get artist
                 String val = null;
-                props.TryGetValue(ARTIST_ELELMENT, out val);
+                props.TryGetValue(ARTIST_ELEMENT, out val);
                 retval.Artist = NotNull(val);
                 // get album
                 props.TryGetValue(ALBUM_ELEMENT, out val);
@@ -634,14 +629,14 @@ namespace ValriDex
                 retval.SongName = NotNull(val);
                 // Get track number
                 int tracknumber = 0;
-                String val1 = null;
-                props.TryGetValue(TRACK_NUMBER_ELEMENT, out val1);
-                int.TryParse(val1, out tracknumber);
+                String numberText = null;
+                props.TryGetValue(TRACK_NUMBER_ELEMENT, out numberText);
+                int.TryParse(numberText, out tracknumber);
                 retval.Trackorder = tracknumber;
                 // get rating
                 int rating = 0;
-                props.TryGetValue(RATING_ELEMENT, out val1);
-                int.TryParse(val1, out rating);
+                props.TryGetValue(RATING_ELEMENT, out numberText);
+                int.TryParse(numberText, out rating);
                 retval.Rating = rating;
                 // is track enbled
                 retval.Enabled = !GetTrackDisabled(item);
@@ -653,21 +648,21 @@ namespace ValriDex
                 retval.Trackid = int.Parse(trackID);
                 retval.Databaseid = retval.Trackid; // set databse same as track for xml
                 // get persistent id if it exists
-                String peristentId = "";
-                if(props.TryGetValue(PERSISTENT_ID_ELEMENT, out peristentId)) {
-                    retval.Persistentid = peristentId;
+                String persistentId = "";
+                if(props.TryGetValue(PERSISTENT_ID_ELEMENT, out persistentId)) {
+                    retval.Persistentid = persistentId;
                 }
                 // get skipcoutn
                 int skipcount = 0;
-                String val2 = "";
-                props.TryGetValue(SKIP_COUNT_ELEMENT, out val2);
-                int.TryParse(val2, out skipcount);
+                String skipCountText = "";
+                props.TryGetValue(SKIP_COUNT_ELEMENT, out skipCountText);
+                int.TryParse(skipCountText, out skipcount);
                 retval.Skipcount = skipcount;
                 // get playcount
                 int playcount = 0;
-                String val3 = "";
-                props.TryGetValue(PLAY_COUNT_ELEMENT, out val3);
-                int.TryParse(val3, out playcount);
+                String playCountText = "";
+                props.TryGetValue(PLAY_COUNT_ELEMENT, out playCountText);
+                int.TryParse(playCountText, out playcount);
                 retval.Playcount = playcount;
                 // get last play date
                 String lastPlayDate = "";
