@@ -107,7 +107,6 @@ namespace ValriDex
         /// <summary>The batch the two caches hold, so that a write-back clears only its own.</summary>
         private List<UpdatePlayCount> cachedPlayCounts;
 
-        //Methods
         public iTunesHelper()
         {
 
@@ -1005,13 +1004,11 @@ namespace ValriDex
                                 Log.Debug("Converting artwork from itunes to jpg memory stream " + tempArtFile);
                                 bmp = new System.Drawing.Bitmap(tempArtFile);
                                 Log.Debug("Reading");
-                                System.Drawing.Image artUnresized = bmp; 
                                 Log.Debug("resizing");
                                 // GetThumbnailImage ignores aspect ratio, so non-square art is
                                 // stretched to 400 by 400.
-                                System.Drawing.Image artResized = artUnresized.GetThumbnailImage(400, 400, null, IntPtr.Zero);
-                                artUnresized.Dispose();
-                                artUnresized = null;
+                                System.Drawing.Image artResized = bmp.GetThumbnailImage(400, 400, null, IntPtr.Zero);
+                                bmp.Dispose();
                                 MemoryStream artMs = new MemoryStream();
                                 Log.Debug("making jpg");
                                 artResized.Save(artMs, System.Drawing.Imaging.ImageFormat.Jpeg);
