@@ -18,8 +18,8 @@ namespace ValriDex
         private static readonly ILog Log = LogManager.GetLogger(typeof(WiredSync));
 
         private static readonly Regex invalidChars = new Regex("[!\\x00-\\x1F#\"\\*/:<>\\?\\\\\\|\\t\\r\\n\\e\\f]");
-        private static readonly Regex invalidChars2 = new Regex("\\.+$");
-        private static readonly Regex invalidChars3 = new Regex("^\\.+");
+        private static readonly Regex trailingDots = new Regex("\\.+$");
+        private static readonly Regex leadingDots = new Regex("^\\.+");
 
         public delegate void StatusChangedEventHandler(object sender, StatusChangedEventArgs e);
 
@@ -411,8 +411,8 @@ namespace ValriDex
                     input = input.Substring(0, MAX_SONG_NAME_LEN);
                 }
                 input = invalidChars.Replace(input, "");
-                input = invalidChars2.Replace(input, "");
-                input = invalidChars3.Replace(input, "");
+                input = trailingDots.Replace(input, "");
+                input = leadingDots.Replace(input, "");
                 input = input.Replace("'", "").Trim();
             }
             if (string.IsNullOrEmpty(input))
@@ -665,24 +665,23 @@ namespace ValriDex
         private void SyncArtist()
         {
             Log.Debug("Wired Sync: sync artist");
-            DirectoryInfo playlistDirectory = new DirectoryInfo(Path.Combine(this.valriDexDirectory.Parent.FullName, "Playlist"));
-            foreach (string playlistName in this.wiredSyncComplete.Artistnames)
+            foreach (string artistName in this.wiredSyncComplete.Artistnames)
             {
                 if (isCancelled)
                 {
                     return;
                 }
-                if (this.wirelessSyncInfo.Syncartists.Contains(playlistName))
+                if (this.wirelessSyncInfo.Syncartists.Contains(artistName))
                 {
-                    NotifySetStatus(Strings.Artist + " " + playlistName, "");
-                    Log.Debug("Wired Sync: starting artist " + playlistName);
+                    NotifySetStatus(Strings.Artist + " " + artistName, "");
+                    Log.Debug("Wired Sync: starting artist " + artistName);
 
                     WiredSyncCompletePlaylist copiedPlaylist = new WiredSyncCompletePlaylist();
                     copiedPlaylist.Syncfiles = new List<PlaylistFileInfo>();
-                    copiedPlaylist.Name = playlistName;
+                    copiedPlaylist.Name = artistName;
 
                     int playlistSize = 0;
-                    foreach (PlaylistFileInfo playlistFileInfo in this.artistFiles[playlistName])
+                    foreach (PlaylistFileInfo playlistFileInfo in this.artistFiles[artistName])
                     {
                         if (!wirelessSyncInfo.CheckedFilesOnly || playlistFileInfo.Enabled)
                         {
@@ -717,7 +716,7 @@ namespace ValriDex
                                     {
                                         playlistFilePathInfo.Directory.Create();
                                     }
-                                    NotifySetStatus(Strings.Artist + " " + playlistName, Strings.Transferring + "\n" + playlistFileInfo.Artist + "\n" + playlistFileInfo.Albumn + "\n" + playlistFileInfo.SongName);
+                                    NotifySetStatus(Strings.Artist + " " + artistName, Strings.Transferring + "\n" + playlistFileInfo.Artist + "\n" + playlistFileInfo.Albumn + "\n" + playlistFileInfo.SongName);
                                     // copy file to valridex
                                     try
                                     {
@@ -756,24 +755,23 @@ namespace ValriDex
         private void SyncGenre()
         {
             Log.Debug("Wired Sync: sync genre");
-            DirectoryInfo playlistDirectory = new DirectoryInfo(Path.Combine(this.valriDexDirectory.Parent.FullName, "Playlist"));
-            foreach (string playlistName in this.wiredSyncComplete.Genrenames)
+            foreach (string genreName in this.wiredSyncComplete.Genrenames)
             {
                 if (isCancelled)
                 {
                     return;
                 }
-                if (this.wirelessSyncInfo.Syncgenres.Contains(playlistName))
+                if (this.wirelessSyncInfo.Syncgenres.Contains(genreName))
                 {
-                    NotifySetStatus(Strings.Genre + " " + playlistName, "");
-                    Log.Debug("Wired Sync: starting genre " + playlistName);
+                    NotifySetStatus(Strings.Genre + " " + genreName, "");
+                    Log.Debug("Wired Sync: starting genre " + genreName);
 
                     WiredSyncCompletePlaylist copiedPlaylist = new WiredSyncCompletePlaylist();
                     copiedPlaylist.Syncfiles = new List<PlaylistFileInfo>();
-                    copiedPlaylist.Name = playlistName;
+                    copiedPlaylist.Name = genreName;
 
                     int playlistSize = 0;
-                    foreach (PlaylistFileInfo playlistFileInfo in this.genreFiles[playlistName])
+                    foreach (PlaylistFileInfo playlistFileInfo in this.genreFiles[genreName])
                     {
                         if (!wirelessSyncInfo.CheckedFilesOnly || playlistFileInfo.Enabled)
                         {
@@ -808,7 +806,7 @@ namespace ValriDex
                                     {
                                         playlistFilePathInfo.Directory.Create();
                                     }
-                                    NotifySetStatus(Strings.Genre + " " + playlistName, Strings.Transferring + "\n" + playlistFileInfo.Artist + "\n" + playlistFileInfo.Albumn + "\n" + playlistFileInfo.SongName);
+                                    NotifySetStatus(Strings.Genre + " " + genreName, Strings.Transferring + "\n" + playlistFileInfo.Artist + "\n" + playlistFileInfo.Albumn + "\n" + playlistFileInfo.SongName);
                                     // copy file to valridex
                                     try
                                     {
