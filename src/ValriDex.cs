@@ -36,7 +36,7 @@ namespace ValriDex
         private bool running = true;
         private bool closeOk = false;
         private bool disablemDns;
-        private Thread t;
+        private Thread serverWorker;
         private Thread driveMonitor;
         private Thread bonjourbackup;
         private Thread htcBroadcastPing;
@@ -113,10 +113,10 @@ namespace ValriDex
 
 		private void startThread()
 		{
-			t = new Thread(serverThread);
-			t.IsBackground = true;
-			t.Priority = ThreadPriority.Lowest;
-			t.Start();
+			serverWorker = new Thread(serverThread);
+			serverWorker.IsBackground = true;
+			serverWorker.Priority = ThreadPriority.Lowest;
+			serverWorker.Start();
 		}
 
 		private bool allowshowdisplay = false;
@@ -275,9 +275,9 @@ namespace ValriDex
                         {
                             if (drive.DriveType == DriveType.Removable && drive.IsReady)
                             {
-                                DirectoryInfo tsdir = new DirectoryInfo(Path.Combine(drive.RootDirectory.FullName, "Music"+Path.DirectorySeparatorChar+AUTOSTART_KEY_NAME));
-                                FileInfo wiredFile = new FileInfo(Path.Combine(tsdir.FullName, "wiredsync.dat"));
-                                if (tsdir.Exists && wiredFile.Exists)
+                                DirectoryInfo valriDexDir = new DirectoryInfo(Path.Combine(drive.RootDirectory.FullName, "Music"+Path.DirectorySeparatorChar+AUTOSTART_KEY_NAME));
+                                FileInfo wiredFile = new FileInfo(Path.Combine(valriDexDir.FullName, "wiredsync.dat"));
+                                if (valriDexDir.Exists && wiredFile.Exists)
                                 {
                                     Log.Debug("ValriDexDirectory exists");
                                     WiredSync wSync = new WiredSync(wiredFile);
@@ -304,7 +304,6 @@ namespace ValriDex
         {
             int port;
             if (Settings.ManualPort != "0") {
-                port = 0;
                 if (!Int32.TryParse(Settings.ManualPort, out port)) {
                     Log.Error("Invalid port parsed from "+Settings.ManualPort);
                 } else {
