@@ -58,7 +58,7 @@ namespace ValriDex
 
             Thrift.Protocol.TBinaryProtocol tp = new Thrift.Protocol.TBinaryProtocol(transport);
             data.Write(tp);
-            return GZipStream(ms.ToArray());
+            return GZip(ms.ToArray());
         }
 
         public List<string> getArtistNames()
@@ -88,7 +88,7 @@ namespace ValriDex
 
             var tp = new Thrift.Protocol.TBinaryProtocol(transport);
             data.Write(tp);
-            return GZipStream(ms.ToArray());
+            return GZip(ms.ToArray());
         }
 
         public List<string> getGenreNames()
@@ -117,7 +117,7 @@ namespace ValriDex
             var transport = new TStreamTransport(null, ms);
             var tp = new Thrift.Protocol.TBinaryProtocol(transport);
             data.Write(tp);
-            return GZipStream(ms.ToArray());
+            return GZip(ms.ToArray());
         }
 
         static ManualResetEvent playCountUpdateDone = new ManualResetEvent(true);
@@ -162,7 +162,7 @@ namespace ValriDex
             var tp = new Thrift.Protocol.TBinaryProtocol(transport);
             data.Write(tp);
             Log.Debug("Done getting playlist files for " + playlistName);
-            return GZipStream(ms.ToArray());
+            return GZip(ms.ToArray());
         }
 
         public List<PlaylistFileInfo> getArtistFiles(string artistName)
@@ -196,7 +196,7 @@ namespace ValriDex
 
             Log.Debug("Done getting artist files for " + artistName);
 
-            return GZipStream(ms.ToArray());
+            return GZip(ms.ToArray());
         }
 
         public List<PlaylistFileInfo> getGenreFiles(string genreName)
@@ -228,7 +228,7 @@ namespace ValriDex
             var tp = new Thrift.Protocol.TBinaryProtocol(transport);
             data.Write(tp);
             Log.Debug("Done getting genre files for " + genreName);
-            return GZipStream(ms.ToArray());
+            return GZip(ms.ToArray());
         }
 
         public byte[] getFileData(Authentication authentication, string file, int startByte, int length)
@@ -477,7 +477,7 @@ namespace ValriDex
             return retVal;
         }
 
-        private byte[] GZipStream(byte[] data)
+        private byte[] GZip(byte[] data)
         {
             byte[] gzipbuf = null;
 
