@@ -471,9 +471,9 @@ namespace ValriDex
                                 Log.Error("Error getting track info", e);
                                 // Just don't send thi song if there is a problem
                             }
-                            UpdatePlaylistFilesWithCachedCounts(genreFiles, syncTempPlayCounts, syncPersistentIdPlayCounts);
                         }
                     }
+                    UpdatePlaylistFilesWithCachedCounts(genreFiles, syncTempPlayCounts, syncPersistentIdPlayCounts);
                 }
                 catch (Exception e)
                 {
